@@ -44,7 +44,10 @@ namespace ExperienceManager
                 // More than one newline counts as a paste, since AcceptsReturn lets Enter itself
                 // add one newline.
                 if (text.Text.Count(z => z == '\n') > 1)
-                    ManageInput();
+                {
+                    thread2 = new Thread(ManageInput);
+                    thread2.Start();
+                }
                 else
                 {
                     if (CheckFontSize())
