@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -23,6 +24,10 @@ namespace ExperienceManager
         }
         Thread thread;
         Thread thread2;
+        // While a pasted command waits for its success line, the reader thread hands it the lines
+        // it reads, so that only one thread reads standard input.
+        readonly object replyLock = new object();
+        BlockingCollection<string> replies;
 
         public void Run()
         {
@@ -32,7 +37,13 @@ namespace ExperienceManager
                 // blocking, so only the thread abort on close ends it.
                 var text = Console.ReadLine();
                 if (text != null)
-                    Add(text);
+                    lock (replyLock)
+                    {
+                        if (replies != null)
+                            replies.Add(text);
+                        else
+                            Add(text);
+                    }
             }
         }
 
@@ -64,17 +75,16 @@ namespace ExperienceManager
         {
             if(text.Text.StartsWith("SetTopFont("))
             {
-                // Exactly two characters are read after the "(", so "SetTopFont(14)" gives size
-                // 14. A shorter text makes Substring throw, and a non-number makes int.Parse
-                // throw.
-                var txt = text.Text.Substring("SetTopFont(".Length, 2);
+                // The text between "(" and ")" is read, so "SetTopFont(14)" gives size 14. A
+                // non-number makes int.Parse throw.
+                var txt = text.Text.Substring("SetTopFont(".Length).Split(')')[0];
                 text.FontSize = int.Parse(txt);
                 text.Text = "";
                 return true;
             }
             if (text.Text.StartsWith("SetBottomFont("))
             {
-                var txt = text.Text.Substring("SetBottomFont(".Length, 2);
+                var txt = text.Text.Substring("SetBottomFont(".Length).Split(')')[0];
                 list.FontSize = int.Parse(txt);
                 text.Text = "";
                 return true;
@@ -98,6 +108,9 @@ namespace ExperienceManager
             foreach (var item in msgs)
             {
                 var current = item.ToString();
+                if (item.Contains("("))
+                    lock (replyLock)
+                        replies = new BlockingCollection<string>();
                 Add("SENT: start " + item);
                 Console.WriteLine("start " + item);
                 // Only commands containing "(" wait for success; the rest are sent back to back.
@@ -106,7 +119,7 @@ namespace ExperienceManager
                     string tmp = null;
                     while (true)
                     {
-                        tmp = Console.ReadLine();
+                        tmp = replies.Take();
                         if (tmp != null)
                         {
                             Add(tmp);
@@ -116,6 +129,13 @@ namespace ExperienceManager
                             if (tmp.ToLower().Contains("succeeded") && tmp.ToLower().Contains(current.Trim().ToLower()))
                                 break;
                         }
+                    }
+                    lock (replyLock)
+                    {
+                        // Lines that came after the success line are shown as the reader shows them.
+                        while (replies.TryTake(out tmp))
+                            Add(tmp);
+                        replies = null;
                     }
                 }
             }
