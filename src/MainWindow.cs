@@ -19,11 +19,11 @@ namespace ExperienceManager
         public MainWindow()
         {
             InitializeComponent();
-            thread = new Thread(Run);
-            thread.Start();
+            readerThread = new Thread(Run);
+            readerThread.Start();
         }
-        Thread thread;
-        Thread thread2;
+        Thread readerThread;
+        Thread pasteThread;
         // While a pasted command waits for its success line, the reader thread hands it the lines
         // it reads, so that only one thread reads standard input.
         readonly object replyLock = new object();
@@ -56,8 +56,8 @@ namespace ExperienceManager
                 // add one newline.
                 if (text.Text.Count(z => z == '\n') > 1)
                 {
-                    thread2 = new Thread(ManageInput);
-                    thread2.Start();
+                    pasteThread = new Thread(ManageInput);
+                    pasteThread.Start();
                 }
                 else
                 {
@@ -145,12 +145,12 @@ namespace ExperienceManager
         {
             try
             {
-                thread.Abort();
+                readerThread.Abort();
             }
             catch { }
             try
             {
-                thread2.Abort();
+                pasteThread.Abort();
             }
             catch { }
         }
