@@ -107,7 +107,6 @@ namespace ExperienceManager
 
             foreach (var item in msgs)
             {
-                var current = item.ToString();
                 if (item.Contains("("))
                     lock (replyLock)
                         replies = new BlockingCollection<string>();
@@ -126,7 +125,7 @@ namespace ExperienceManager
                             // A command counts as done only when one echoed line holds both
                             // "succeeded" and the command's own text, compared case-insensitively.
                             // Lines matching neither are shown and waiting goes on.
-                            if (tmp.ToLower().Contains("succeeded") && tmp.ToLower().Contains(current.Trim().ToLower()))
+                            if (tmp.ToLower().Contains("succeeded") && tmp.ToLower().Contains(item.ToLower()))
                                 break;
                         }
                     }
