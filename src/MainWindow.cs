@@ -75,16 +75,17 @@ namespace ExperienceManager
         {
             if(text.Text.StartsWith("SetTopFont("))
             {
-                // The text between "(" and ")" is read, so "SetTopFont(14)" gives size 14. A
-                // non-number makes int.Parse throw.
-                var txt = text.Text.Substring("SetTopFont(".Length).Split(')')[0];
+                // Exactly two characters are read after the "(", so "SetTopFont(14)" gives size
+                // 14. A shorter text makes Substring throw, and a non-number makes int.Parse
+                // throw.
+                var txt = text.Text.Substring("SetTopFont(".Length, 2);
                 text.FontSize = int.Parse(txt);
                 text.Text = "";
                 return true;
             }
             if (text.Text.StartsWith("SetBottomFont("))
             {
-                var txt = text.Text.Substring("SetBottomFont(".Length).Split(')')[0];
+                var txt = text.Text.Substring("SetBottomFont(".Length, 2);
                 list.FontSize = int.Parse(txt);
                 text.Text = "";
                 return true;
